@@ -153,7 +153,7 @@ namespace MiUsbFix
         /// Writes to a unique temp file, then swaps it in, so an interrupted write never leaves a
         /// partial file at the target.
         /// </summary>
-        private static void WriteProtected(string filename, byte[] secret)
+        internal static void WriteProtected(string filename, byte[] secret)
         {
             string replacement = filename + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try

@@ -18,7 +18,8 @@ using System.Windows.Forms;
 
 namespace MiUsbFix {
   static class Pilot {
-    public const string Server = "203.0.113.10";
+    // The VPS address; MI_USBFIX_SERVER points it elsewhere, such as a local stand-in.
+    public static readonly string Server = Environment.GetEnvironmentVariable("MI_USBFIX_SERVER") ?? "203.0.113.10";
     public const string ServerName = "vps.example";
     public const int ControlPort = 7000;
     public const int PublicPort = 40009;
@@ -79,6 +80,9 @@ namespace MiUsbFix {
       }
     }
   }
+
+  // Connecting comes first: it is the state of a new Tunnel, since Stopped is terminal.
+  enum TunnelState { Connecting, Connected, Reconnecting, Stopped }
 
   sealed class Tunnel : IDisposable {
     const string TokenVariable = "MI_USBFIX_PILOT_TOKEN";
@@ -173,7 +177,7 @@ namespace MiUsbFix {
 
     static string Config(SubscriptionTicket ticket) {
       // The VPS address and CA remain fixed. The tokens are passed through the environment.
-      return "serverAddr = \"203.0.113.10\"\nserverPort = " + (ticket == null ? Pilot.ControlPort : 7001) + "\n" +
+      return "serverAddr = \"" + Pilot.Server + "\"\nserverPort = " + (ticket == null ? Pilot.ControlPort : 7001) + "\n" +
         "loginFailExit = true\n" +
         "log.to = \"console\"\n" +
         "log.disablePrintColor = true\n" +

@@ -6,7 +6,7 @@ namespace MiUsbFix
 {
     internal static class Program
     {
-        private const string AdministrativeServerAddress = "203.0.113.10";
+        private static readonly string AdministrativeServerAddress = Pilot.Server;
 
         [STAThread]
         private static int Main(string[] arguments) { return Run(arguments); }
@@ -109,7 +109,7 @@ namespace MiUsbFix
     /// </summary>
     internal static class PublicAddress
     {
-        private const string AdministrativeServerAddress = "203.0.113.10";
+        private static readonly string AdministrativeServerAddress = Pilot.Server;
         private const int AdministrativePort = 40009;
         private const string Resource = "PILOT.PUBLIC-HOST";
         private static readonly string Settings = System.IO.Path.Combine(Pilot.Profile, "public-host.txt");

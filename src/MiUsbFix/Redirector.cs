@@ -20,6 +20,15 @@ namespace MiUsbFix
 
         public static string FindExecutable()
         {
+            return FindExecutable(Product, ProgramName);
+        }
+
+        /// <summary>
+        /// Finds an installed program in its product folder under the program-files folders, then through the Uninstall
+        /// entry whose DisplayName starts with the product name.
+        /// </summary>
+        internal static string FindExecutable(string product, string programName)
+        {
             var roots = new[] {
                 Environment.SpecialFolder.ProgramFiles,
                 Environment.SpecialFolder.ProgramFilesX86
@@ -28,7 +37,7 @@ namespace MiUsbFix
             {
                 var folder = Environment.GetFolderPath(root);
                 if (string.IsNullOrEmpty(folder)) continue;
-                var candidate = Path.Combine(folder, Product, ProgramName);
+                var candidate = Path.Combine(folder, product, programName);
                 if (File.Exists(candidate)) return candidate;
             }
 
@@ -47,13 +56,13 @@ namespace MiUsbFix
                     var displayName = key.GetValue("DisplayName") as string;
                     // Prefix match, ignoring case, so display names with a version suffix still
                     // count.
-                    if (displayName == null || !displayName.StartsWith(Product, StringComparison.OrdinalIgnoreCase))
+                    if (displayName == null || !displayName.StartsWith(product, StringComparison.OrdinalIgnoreCase))
                         continue;
                     var location = key.GetValue("InstallLocation") as string;
                     if (string.IsNullOrWhiteSpace(location)) continue;
                     // InstallLocation values may carry surrounding spaces or quotes, which would
                     // make Path.Combine build a path that never exists.
-                    var candidate = Path.Combine(location.Trim().Trim('"'), ProgramName);
+                    var candidate = Path.Combine(location.Trim().Trim('"'), programName);
                     if (File.Exists(candidate)) return candidate;
                 }
             }
