@@ -46,6 +46,16 @@ sealed class StandIns : IDisposable
         return token;
     }
 
+    /// <summary>Writes a panel credential into the profile (kind.dpapi) and the stand-in's list.</summary>
+    public string SeedCredential(string kind, string trialEnd = "-")
+    {
+        var credential = kind + "-" + Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(Pilot.Profile);
+        Activation.WriteProtected(Path.Combine(Pilot.Profile, kind == "device" ? "device.dpapi" : kind + ".dpapi"), Encoding.UTF8.GetBytes(credential));
+        File.AppendAllText(Path.Combine(Data, "credentials"), kind + " " + credential + " " + trialEnd + "\n");
+        return credential;
+    }
+
     public static bool Listening(int port)
     {
         try { using (var tcp = new TcpClient("127.0.0.1", port)) return true; }
@@ -69,7 +79,8 @@ sealed class StandIns : IDisposable
     public void Dispose()
     {
         End(vps); End(redirector);
-        File.Delete(Path.Combine(Pilot.Profile, Activation.TokenFile));
+        foreach (var file in new[] { Activation.TokenFile, "device.dpapi", "trial.dpapi", "guest.dpapi" })
+            File.Delete(Path.Combine(Pilot.Profile, file));
         Directory.Delete(Data, true);
     }
 }
