@@ -15,7 +15,7 @@ for library in kernel32 setupapi cfgmgr32 user32; do
     gcc -shared -fPIC -O2 -o "$stubs/win32/lib/lib$library.so" "$stubs/win32/$library.c"
   fi
 done
-for project in vps redirector; do
+for project in vps redirector ultraviewer; do
   dotnet build -v q -nologo "$stubs/$project/$project.csproj" >/dev/null || { dotnet build "$stubs/$project/$project.csproj"; exit 1; }
 done
 export MI_USBFIX_SERVER=127.0.0.1

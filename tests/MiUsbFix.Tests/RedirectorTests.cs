@@ -49,6 +49,8 @@ public class RedirectorTests
         File.WriteAllText(program, "");
         try
         {
+            // A try's "--register" of the redirector stand-in stays in Mono's machine registry.
+            Registry.LocalMachine.DeleteSubKeyTree(Uninstall + @"\USB Redirector Technician Edition", false);
             Assert.Null(Redirector.FindExecutable());
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Redirector.InstallAsync());
             Assert.Equal("O USB Redirector precisa ser instalado neste PC. Use a versão do ALMERIO com o instalador incluso.", error.Message);
