@@ -36,7 +36,10 @@ namespace MiUsbFix {
     static readonly string TrialFile = Path.Combine(Pilot.Profile, "trial.dpapi");
     static readonly string GuestFile = Path.Combine(Pilot.Profile, "guest.dpapi");
 
-    public static bool Enabled { get { return EvroMex.Updater.ResourceText("ALMERIO.UPDATE.CHANNEL") != "pilot"; } }
+    // The edition is fixed by the build's update channel, so it is read once.
+    static readonly bool SubscriptionEdition = EvroMex.Updater.ResourceText("ALMERIO.UPDATE.CHANNEL") != "pilot";
+
+    public static bool Enabled { get { return SubscriptionEdition; } }
     public static bool HasDevice { get { return File.Exists(DeviceFile); } }
     public static bool UsingTrial { get { return File.Exists(TrialFile); } }
     public static bool HasGuestDevice { get { return File.Exists(GuestFile); } }
