@@ -226,7 +226,7 @@ namespace EvroMex
             }
         }
 
-        private static async Task<bool> FetchAsync(HttpClient http, Uri uri, Stream dest,
+        internal static async Task<bool> FetchAsync(HttpClient http, Uri uri, Stream dest,
             long limit, CancellationToken cancellation)
         {
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, uri))

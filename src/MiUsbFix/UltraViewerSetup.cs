@@ -3,8 +3,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Net;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using GarroTra;
@@ -66,26 +66,12 @@ namespace MiUsbFix
             Directory.CreateDirectory(directory);
             try
             {
+                // The updater's capped download serves here too; only a 404 comes back as false.
                 using (var http = new HttpClient())
-                using (var response = await http.GetAsync(Installer, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
+                using (var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
-                    if (!response.IsSuccessStatusCode)
-                        throw new InvalidOperationException("O download respondeu " + (int)response.StatusCode + ".");
-                    if (response.Content.Headers.ContentLength > InstallerLimit)
-                        throw new InvalidDataException("O instalador baixado é grande demais.");
-                    using (var body = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                    using (var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                    {
-                        var buffer = new byte[64 * 1024];
-                        long total = 0;
-                        int read;
-                        while ((read = await body.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) != 0)
-                        {
-                            total += read;
-                            if (total > InstallerLimit) throw new InvalidDataException("O instalador baixado é grande demais.");
-                            await file.WriteAsync(buffer, 0, read).ConfigureAwait(false);
-                        }
-                    }
+                    if (!await EvroMex.Updater.FetchAsync(http, Installer, file, InstallerLimit, CancellationToken.None).ConfigureAwait(false))
+                        throw new InvalidOperationException("O download respondeu 404.");
                 }
                 owner.BeginInvoke(report, "Confirme a instalação do UltraViewer no Windows.", Theme.Muted);
                 using (var process = Process.Start(new ProcessStartInfo(path) { UseShellExecute = true, Verb = "runas", WorkingDirectory = directory }))
