@@ -36,6 +36,9 @@ public class TunnelTests
                 Assert.Equal(TunnelState.Connected, tunnel.State);
                 Assert.Equal("usb-over-ip", Echo(40009, "usb-over-ip"));
             }
+            // The VPS closes the port once it sees the control connection end; --verify allows
+            // the same 1.5 s.
+            for (int probe = 0; probe < 5 && StandIns.Listening(40009); probe++) Thread.Sleep(300);
             Assert.False(StandIns.Listening(40009));
         }
     }

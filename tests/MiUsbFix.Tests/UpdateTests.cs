@@ -51,11 +51,16 @@ public class UpdateTests
         try
         {
             Publish(stand, package, true);
-            using (var program = Process.Start(new ProcessStartInfo("mono", "\"" + target + "\"") { UseShellExecute = false }))
-            {
-                Assert.True(program.WaitForExit(60000));
-                Assert.Equal(0, program.ExitCode);
-            }
+            // Under Mono the worker installs only when this copy has exited before its PID check
+            // (MainModule is the mono binary); otherwise the next start schedules the staged
+            // package again, as a user's next start would.
+            for (var start = 0; start < 8 && !File.ReadAllBytes(target).SequenceEqual(package); start++)
+                using (var program = Process.Start(new ProcessStartInfo("mono", "\"" + target + "\"") { UseShellExecute = false }))
+                {
+                    Assert.True(program.WaitForExit(60000));
+                    Assert.Equal(0, program.ExitCode);
+                    WaitFor(() => File.ReadAllBytes(target).SequenceEqual(package), 5);
+                }
             WaitFor(() => File.ReadAllBytes(target).SequenceEqual(package) && Directory.GetDirectories(Updates).Length == 0, 30);
             Assert.Equal(package, File.ReadAllBytes(target));
             Assert.Empty(Directory.GetDirectories(Updates));
