@@ -4,11 +4,12 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using EvroMex;
 using GarroTra;
 using Microsoft.Win32;
 using MiUsbFix;
@@ -39,13 +40,25 @@ public class UpdateTests
         using (var end = Process.Start("pkill", "-f " + pattern)) end.WaitForExit();
     }
 
+    // A scheduled worker replaces the executable it was copied from, so the program runs from a
+    // copy of its own; each test ends what that copy started.
+    static string CopyProgram()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "almerio-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.Copy(typeof(Tunnel).Assembly.Location, Path.Combine(folder, "MiUsbFix.exe"));
+        return Path.Combine(folder, "MiUsbFix.exe");
+    }
+
+    static Process Run(string target)
+    {
+        return Process.Start(new ProcessStartInfo("mono", "\"" + target + "\"") { UseShellExecute = false });
+    }
+
     [Fact]
     public void NewerReleaseIsInstalledByTheWorkerAndRelaunched()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "almerio-" + Guid.NewGuid().ToString("N"));
-        var target = Path.Combine(folder, "MiUsbFix.exe");
-        Directory.CreateDirectory(folder);
-        File.Copy(typeof(Tunnel).Assembly.Location, target);
+        var target = CopyProgram();
         var package = File.ReadAllBytes(target).Concat(Encoding.ASCII.GetBytes("release 1.0.1")).ToArray();
         using (var stand = new StandIns(false))
         try
@@ -55,7 +68,7 @@ public class UpdateTests
             // (MainModule is the mono binary); otherwise the next start schedules the staged
             // package again, as a user's next start would.
             for (var start = 0; start < 8 && !File.ReadAllBytes(target).SequenceEqual(package); start++)
-                using (var program = Process.Start(new ProcessStartInfo("mono", "\"" + target + "\"") { UseShellExecute = false }))
+                using (var program = Run(target))
                 {
                     Assert.True(program.WaitForExit(60000));
                     Assert.Equal(0, program.ExitCode);
@@ -67,19 +80,36 @@ public class UpdateTests
         }
         finally
         {
-            EndProcesses(folder);
-            Directory.Delete(folder, true);
+            EndProcesses(Path.GetDirectoryName(target));
+            Directory.Delete(Path.GetDirectoryName(target), true);
         }
     }
 
     [Fact]
-    public void MismatchedPackageSchedulesNothing()
+    public void MismatchedPackageSchedulesNothingAndTheWindowOpens()
     {
+        var target = CopyProgram();
+        var original = File.ReadAllBytes(target);
+        var service = new TcpListener(IPAddress.Loopback, 32038);
         using (var stand = new StandIns(false))
+        try
         {
             Publish(stand, Encoding.ASCII.GetBytes("not the package the manifest names"), false);
-            Assert.False(Updater.TryUpdateOnStartup(new string[0]));
+            service.Start();
+            using (var program = Run(target))
+            {
+                // The window probes the local USB service once it is shown, after the update step.
+                Assert.True(service.AcceptTcpClientAsync().Wait(60000));
+                Assert.False(program.HasExited);
+            }
+            Assert.Equal(original, File.ReadAllBytes(target));
             Assert.False(Directory.Exists(Updates) && Directory.EnumerateFileSystemEntries(Updates, "*", SearchOption.AllDirectories).Any());
+        }
+        finally
+        {
+            service.Stop();
+            EndProcesses(Path.GetDirectoryName(target));
+            Directory.Delete(Path.GetDirectoryName(target), true);
         }
     }
 
