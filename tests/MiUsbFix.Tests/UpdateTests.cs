@@ -116,14 +116,20 @@ public class UpdateTests
     static List<KeyValuePair<string, Color>> Click(Button button, Func<List<KeyValuePair<string, Color>>, bool> done)
     {
         var reports = new List<KeyValuePair<string, Color>>();
+        var previous = SynchronizationContext.Current;
         using (var form = new Form())
+        try
         {
+            // As on the program's UI thread: the click's continuations come back through this
+            // thread's message loop, which the loop below pumps.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             form.Controls.Add(button);
             UltraViewerSetup.Bind(button, (message, color) => reports.Add(new KeyValuePair<string, Color>(message, color)));
             form.Show();
             button.PerformClick();
             for (var wait = 0; wait < 600 && !done(reports); wait++) { Application.DoEvents(); Thread.Sleep(50); }
         }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
         return reports;
     }
 

@@ -6,6 +6,9 @@ using GarroTra;
 using MiUsbFix;
 using Xunit;
 
+/// <summary>Runs in a test process of its own (test.sh): under Mono, the shown main window
+/// disturbed the later in-process WinForms test of the UltraViewer button now and then.</summary>
+[Trait("Category", "window")]
 public class WindowTests
 {
     static IEnumerable<Control> All(Control parent)
@@ -27,6 +30,8 @@ public class WindowTests
             Assert.Contains("1.0.0 · Windows", texts);
             typeof(AlmerioWindow).GetMethod("DragTitle", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(window, new object[] { window, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
+            // Closed as the close button does, so its device timer stops with it.
+            window.Close();
         }
     }
 }
