@@ -186,7 +186,7 @@ namespace MiUsbFix
     {
         private const string RedirectorBus = "ttechusbdbus";
         private static readonly IntPtr InvalidHandle = new IntPtr(-1);
-        private const uint PresentDevices = 0x00000012;
+        private const uint PresentDevices = 0x00000006;
         private const uint ServiceProperty = 4;
         private const uint FriendlyNameProperty = 12;
         private const uint DescriptionProperty = 0;

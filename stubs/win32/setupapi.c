@@ -10,7 +10,9 @@ typedef struct { uint32_t size; uint8_t class_guid[16]; uint32_t instance; uintp
 
 void *SetupDiGetClassDevsW(void *class_id, const uint16_t *enumerator, void *parent, uint32_t flags)
 {
-    (void)class_id; (void)enumerator; (void)parent; (void)flags;
+    (void)enumerator; (void)parent;
+    /* Without a class GUID only DIGCF_ALLCLASSES (0x4) lists the devices themselves. */
+    if (!class_id && !(flags & 0x4)) return (void *)(intptr_t)-1;
     load_devices();
     return LIST_HANDLE;
 }
