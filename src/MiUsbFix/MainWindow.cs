@@ -208,8 +208,7 @@ namespace MiUsbFix
 
         private async Task RefreshLocalStatus()
         {
-            bool ready = false;
-            ready = await Pilot.TcpAvailable("127.0.0.1", 32038, 1400);
+            bool ready = await Pilot.TcpAvailable("127.0.0.1", Pilot.UsbPort, 1400);
             if (IsDisposed || Disposing) return;
             localState.Text = ready
                 ? "Serviço USB disponível."
@@ -253,7 +252,7 @@ namespace MiUsbFix
                 {
                     await OpenRedirector(true);
                     if (IsDisposed || Disposing) return;
-                    bool redirectorReady = await Pilot.TcpAvailable("127.0.0.1", 32038, 1800);
+                    bool redirectorReady = await Pilot.TcpAvailable("127.0.0.1", Pilot.UsbPort, 1800);
                     if (IsDisposed || Disposing) return;
                     // When the local service does not answer, the click ends without connecting
                     // and trialPrepared stays false, so the next click tries the preparation

@@ -186,7 +186,7 @@ namespace MiUsbFix {
         "auth.token = \"{{ .Envs.MI_USBFIX_PILOT_TOKEN }}\"\n" +
         "transport.tls.enable = true\n" +
         "transport.tls.trustedCaFile = \"server.crt\"\n" +
-        "transport.tls.serverName = \"vps.example\"\n" +
+        "transport.tls.serverName = \"" + Pilot.ServerName + "\"\n" +
         (ticket == null ? "" : "user = \"" + ticket.User + "\"\n" +
           "metadatas.license = \"{{ .Envs.ALMERIO_TUNNEL_LICENSE }}\"\n") +
         "[[proxies]]\n" +

@@ -59,7 +59,7 @@ namespace MiUsbFix
                     if (host != null && !await PublicAddress.PointsToPilot(host))
                         throw new InvalidOperationException("O nome personalizado não resolve para o IPv4 do piloto.");
                     string displayAddress = host ?? AdministrativeServerAddress;
-                    if (!await Pilot.TcpAvailable("127.0.0.1", 32038, 2000))
+                    if (!await Pilot.TcpAvailable("127.0.0.1", Pilot.UsbPort, 2000))
                         throw new InvalidOperationException("USB Redirector indisponível em 127.0.0.1:32038.");
                     log.WriteLine("USB Redirector disponível em 127.0.0.1:32038.");
                     // The token value is discarded. Only a throw matters here, and it is reported
@@ -69,13 +69,13 @@ namespace MiUsbFix
                     // The port must be closed before the tunnel starts. Otherwise another tunnel
                     // would satisfy the reachability check, and the shutdown check could never see
                     // the port close.
-                    if (await Pilot.TcpAvailable(AdministrativeServerAddress, 40009, 1300))
+                    if (await Pilot.TcpAvailable(AdministrativeServerAddress, Pilot.PublicPort, 1300))
                         throw new InvalidOperationException("A porta pública já tem um túnel ativo. Encerre-o antes de rodar o diagnóstico.");
                     using (var tunnel = new Tunnel())
                     {
                         await tunnel.StartAsync();
                         log.WriteLine("FRP autenticado via TLS e proxy registrado na VPS.");
-                        if (!await Pilot.TcpAvailable(displayAddress, 40009, 3500))
+                        if (!await Pilot.TcpAvailable(displayAddress, Pilot.PublicPort, 3500))
                             throw new InvalidOperationException("O endereço público do piloto está inacessível nesta rede.");
                         log.WriteLine("O notebook alcançou " + PublicAddress.Format(host) + " com o túnel ativo.");
                     }
@@ -84,7 +84,7 @@ namespace MiUsbFix
                     // connect.
                     for (int probe = 0; probe < 5; probe++)
                     {
-                        if (!await Pilot.TcpAvailable(AdministrativeServerAddress, 40009, 1000))
+                        if (!await Pilot.TcpAvailable(AdministrativeServerAddress, Pilot.PublicPort, 1000))
                         {
                             log.WriteLine("A porta pública fechou ao desligar o túnel.");
                             return 0;
@@ -103,14 +103,13 @@ namespace MiUsbFix
     }
 
     /// <summary>
-    /// Reads the optional custom public host name and checks it. Its address and port constants
-    /// must match those in Program, because the diagnostic probes one copy and PointsToPilot
-    /// compares against the other.
+    /// Reads the optional custom public host name and checks it against the pilot's address and
+    /// public port, the same ones the diagnostic in Program probes.
     /// </summary>
     internal static class PublicAddress
     {
         private static readonly string AdministrativeServerAddress = Pilot.Server;
-        private const int AdministrativePort = 40009;
+        private const int AdministrativePort = Pilot.PublicPort;
         private const string Resource = "PILOT.PUBLIC-HOST";
         private static readonly string Settings = System.IO.Path.Combine(Pilot.Profile, "public-host.txt");
         private static readonly System.Text.RegularExpressions.Regex Label = new System.Text.RegularExpressions.Regex(@"\A[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?\z");
