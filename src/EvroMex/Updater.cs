@@ -79,27 +79,27 @@ namespace EvroMex
             using (CancellationTokenSource cancel = new CancellationTokenSource())
             using (Form progress = new Form())
             {
-                progress.Text = "ALMERIO"; progress.Icon = GarroTra.Theme.AppIcon;
+                progress.Text = "ALMERIO"; progress.Icon = Theme.AppIcon;
                 progress.FormBorderStyle = FormBorderStyle.FixedDialog;
                 progress.StartPosition = FormStartPosition.CenterScreen;
                 progress.ClientSize = new Size(326, 82); progress.MaximizeBox = false;
-                progress.MinimizeBox = false; progress.BackColor = GarroTra.Theme.Canvas;
-                Label notice = GarroTra.Theme.AddLabel(progress, "Verificando atualização…",
-                    new Rectangle(15, 11, 296, 27), GarroTra.Theme.Text, 10.0f, false);
+                progress.MinimizeBox = false; progress.BackColor = Theme.Canvas;
+                Label notice = Theme.AddLabel(progress, "Verificando atualização…",
+                    new Rectangle(15, 11, 296, 27), Theme.Text, 10.0f, false);
                 ProgressBar bar = new ProgressBar();
                 bar.Bounds = new Rectangle(15, 47, 296, 13);
                 bar.Style = ProgressBarStyle.Marquee;
                 progress.Controls.Add(bar);
                 progress.Shown += async delegate
                 {
-                    SynchronizationContext state = SynchronizationContext.Current;
+                    SynchronizationContext context = SynchronizationContext.Current;
                     try
                     {
                         Release release = await PrepareAsync(feed, cancel.Token, delegate
                         {
                             // The progress callback runs off the UI thread, so the label text is
                             // posted back to the form's context.
-                            state.Post(delegate
+                            context.Post(delegate
                             {
                                 if (!progress.IsDisposed) notice.Text = "Baixando a atualização…";
                             }, null);

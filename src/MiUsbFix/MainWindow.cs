@@ -91,8 +91,8 @@ namespace MiUsbFix
             openRedirector = Theme.AddAction(this, "", new Rectangle(16, 387, 192, 44), true);
             RefreshRedirectorButton();
             openRedirector.Click += async (sender, args) => await OpenRedirector(false);
-            Button updates = Theme.AddAction(this, "Instalar UltraViewer", new Rectangle(216, 387, 190, 44), false);
-            UltraViewerSetup.Bind(updates, (message, color) =>
+            Button ultraViewer = Theme.AddAction(this, "Instalar UltraViewer", new Rectangle(216, 387, 190, 44), false);
+            UltraViewerSetup.Bind(ultraViewer, (message, color) =>
             {
                 ShowUpdate(message);
                 feedback.ForeColor = color;
@@ -166,7 +166,7 @@ namespace MiUsbFix
             try
             {
                 string[] names = await Task.Run(() => RedirectedDevices.ReadNames());
-                // The effect can be triggered while the window is closing; never
+                // The scan can finish while the window is closing; never
                 // touch the controls after disposal has begun.
                 if (IsDisposed || Disposing) return;
                 deviceStatus.Text = names.Length == 0 ? "CONEXÃO USB" : "APARELHO CONECTADO";
